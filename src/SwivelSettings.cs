@@ -57,7 +57,7 @@ namespace com.cydalix.authprovider
             {
                 SwivelSettings settings = new SwivelSettings();
                 NameValueCollection appSettings = ConfigurationManager.AppSettings;
-                foreach (PropertyInfo property in typeof(SwivelSettings).GetProperties())
+                foreach (PropertyInfo property in typeof(SwivelSettings).GetProperties(BindingFlags.Public | BindingFlags.Instance))
                 {
                     string value = appSettings[property.Name];
                     if (value == null)

@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using Xunit;
 
@@ -5,26 +6,45 @@ namespace com.cydalix.authprovider.tests
 {
     public class SettingsTests
     {
+        // Once HttpUtility has run in the test domain (a ping does), Mono's System.Web reads the
+        // testhost's configuration in place of this App.config: read it in a domain of its own.
         [Fact]
         public void SettingsFromConfigurationReadsAppConfig()
         {
-            SwivelSettings settings = SwivelSettings.SettingsFromConfiguration;
+            AppDomain domain = AppDomain.CreateDomain("settings", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                ((ConfigurationCheck)domain.CreateInstanceAndUnwrap(typeof(ConfigurationCheck).Assembly.FullName, typeof(ConfigurationCheck).FullName)).Run();
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
 
-            Assert.True(SwivelSettings.Configured);
-            Assert.Equal("primary-secret", settings.Secret);
-            Assert.Equal("", settings.Secret2);
-            Assert.Equal(LoggingLevel.Info, settings.LogLevel);
-            Assert.True(settings.IgnoreDomainSuffix);
-            Assert.False(settings.IgnoreDomainPrefix);
-            Assert.Equal(SwivelSettings.WebProxyTypes.Manual, settings.WebProxyType);
-            Assert.Equal(SecurityProtocolType.Tls12, settings.ClientTlsVersion);
-            Assert.Equal("north", settings.WebHeaders["X-Tenant"]);
-            Assert.Equal("http://127.0.0.1:8181/agent/SCImage", settings.GetTuringUrl(false));
-            Assert.Equal("http://127.0.0.1:8182/agent/SCImage", settings.GetTuringUrl(true));
-            Assert.Equal("http://127.0.0.1:8181/agent/DCMessage", settings.GetMessageUrl(false));
-            Assert.Equal("http://127.0.0.1:8182/agent/TCImageCall", settings.GetPushUrl(true));
-            Assert.Equal("http://127.0.0.1:8182/agent/SCPinPad", settings.GetPinpadUrl(true));
-            Assert.Equal("http://127.0.0.1:8181/agent/SCText", settings.GetSCTextUrl(false));
+        private class ConfigurationCheck : MarshalByRefObject
+        {
+            public void Run()
+            {
+                SwivelSettings settings = SwivelSettings.SettingsFromConfiguration;
+
+                Assert.True(SwivelSettings.Configured);
+                Assert.Equal("tests-{0}.log", SwivelSettings.LogFile);
+                Assert.Equal("primary-secret", settings.Secret);
+                Assert.Equal("", settings.Secret2);
+                Assert.Equal(LoggingLevel.Info, settings.LogLevel);
+                Assert.True(settings.IgnoreDomainSuffix);
+                Assert.False(settings.IgnoreDomainPrefix);
+                Assert.Equal(SwivelSettings.WebProxyTypes.Manual, settings.WebProxyType);
+                Assert.Equal(SecurityProtocolType.Tls12, settings.ClientTlsVersion);
+                Assert.Equal("north", settings.WebHeaders["X-Tenant"]);
+                Assert.Equal("http://127.0.0.1:8181/agent/SCImage", settings.GetTuringUrl(false));
+                Assert.Equal("http://127.0.0.1:8182/agent/SCImage", settings.GetTuringUrl(true));
+                Assert.Equal("http://127.0.0.1:8181/agent/DCMessage", settings.GetMessageUrl(false));
+                Assert.Equal("http://127.0.0.1:8182/agent/TCImageCall", settings.GetPushUrl(true));
+                Assert.Equal("http://127.0.0.1:8182/agent/SCPinPad", settings.GetPinpadUrl(true));
+                Assert.Equal("http://127.0.0.1:8181/agent/SCText", settings.GetSCTextUrl(false));
+            }
         }
 
         [Fact]
