@@ -19,7 +19,24 @@ namespace com.cydalix.authprovider.stubs
                     Thread.Sleep(Timeout.Infinite);
                 }
             }
-            Console.Error.WriteLine("usage: stubs.exe appliance PREFIX SECRET [USERS]");
+            if (args.Length == 1 && args[0] == "monitor")
+            {
+                // The appliances and their secrets come from stubs.exe.config.
+                using (MonitorStub monitor = new MonitorStub(SwivelSettings.SettingsFromConfiguration))
+                {
+                    monitor.Start();
+                    Console.WriteLine("Monitor stand-in: {0}; Ctrl+C stops it", monitor.Status);
+                    ManualResetEvent leaving = new ManualResetEvent(false);
+                    Console.CancelKeyPress += (sender, e) =>
+                    {
+                        e.Cancel = true;
+                        leaving.Set();
+                    };
+                    leaving.WaitOne();
+                }
+                return 0;
+            }
+            Console.Error.WriteLine("usage: stubs.exe appliance PREFIX SECRET [USERS] | stubs.exe monitor");
             return 2;
         }
     }

@@ -15,7 +15,7 @@ namespace com.cydalix.authprovider.tests
         }
 
         // The one-time code of a PIN: for each digit d, the character at place d of the session's security string.
-        private static string Otc(SwivelAuthClient client, string sessionId, string pin)
+        internal static string Otc(SwivelAuthClient client, string sessionId, string pin)
         {
             int status;
             string security = client.GetSCText(sessionId, out status);
