@@ -22,27 +22,15 @@ namespace com.cydalix.authprovider.tests
             return settings;
         }
 
-        [Fact]
-        public void MonitorUsesTheStandbyOnlyWhenThePrimaryIsDown()
+        // Each check stops and releases its monitor, so that the next GetMonitor builds a new one.
+        private static void CheckMonitor(SwivelSettings settings, bool primaryActive, bool standbyActive, bool useStandby)
         {
-            SwivelMonitor monitor = SwivelMonitor.GetMonitor(this.Settings(true));
+            SwivelMonitor monitor = SwivelMonitor.GetMonitor(settings);
             try
             {
-                Assert.True(monitor.PrimaryActive);
-                Assert.True(monitor.StandbyActive);
-                Assert.False(monitor.UseStandby);
-            }
-            finally
-            {
-                monitor.Stop();
-                monitor.Release();
-            }
-
-            monitor = SwivelMonitor.GetMonitor(this.Settings(false));
-            try
-            {
-                Assert.False(monitor.PrimaryActive);
-                Assert.True(monitor.UseStandby);
+                Assert.Equal(primaryActive, monitor.PrimaryActive);
+                Assert.Equal(standbyActive, monitor.StandbyActive);
+                Assert.Equal(useStandby, monitor.UseStandby);
             }
             finally
             {
@@ -52,22 +40,18 @@ namespace com.cydalix.authprovider.tests
         }
 
         [Fact]
+        public void MonitorUsesTheStandbyOnlyWhenThePrimaryIsDown()
+        {
+            CheckMonitor(this.Settings(true), true, true, false);
+            CheckMonitor(this.Settings(false), false, true, true);
+        }
+
+        [Fact]
         public void MonitorWithNoServer2CountsThePrimaryActiveWithNoPing()
         {
             SwivelSettings settings = this.Settings(false);
             settings.Server2 = "";
-            SwivelMonitor monitor = SwivelMonitor.GetMonitor(settings);
-            try
-            {
-                Assert.True(monitor.PrimaryActive);
-                Assert.False(monitor.StandbyActive);
-                Assert.False(monitor.UseStandby);
-            }
-            finally
-            {
-                monitor.Stop();
-                monitor.Release();
-            }
+            CheckMonitor(settings, true, false, false);
         }
 
         [Fact]
