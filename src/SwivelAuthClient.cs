@@ -509,7 +509,7 @@ namespace com.cydalix.authprovider
             this.Response = "";
 
             // Encode url request string
-            Byte[] urlRequest = Encoding.UTF8.GetBytes(HttpUtility.UrlEncode(this.Request) ?? "");
+            Byte[] urlRequest = Encoding.UTF8.GetBytes(this.Request);
 
             string address = "";
 

@@ -156,7 +156,7 @@ namespace com.cydalix.authprovider.stubs
         private XElement Agent(string body)
         {
             XmlDocument request = new XmlDocument();
-            request.LoadXml(body.StartsWith("<") ? body : WebUtility.UrlDecode(body));
+            request.LoadXml(body);
             string action = Field(request, "action");
             string username = Field(request, "username") ?? "";
             string[] user;

@@ -6,8 +6,8 @@ namespace com.cydalix.authprovider.tests
 {
     public class SettingsTests
     {
-        // Once HttpUtility has run in the test domain (a ping does), Mono's System.Web reads the
-        // testhost's configuration in place of this App.config: read it in a domain of its own.
+        // Once System.Web's HttpUtility has run in the test domain, Mono reads the testhost's
+        // configuration in place of this App.config: read it in a domain of its own.
         [Fact]
         public void SettingsFromConfigurationReadsAppConfig()
         {
