@@ -742,7 +742,7 @@ namespace com.cydalix.authprovider
 
                 }
 
-                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+                using HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
 
                 HttpStatusCode sc = resp.StatusCode;
                 status = (int)sc;
@@ -875,6 +875,7 @@ namespace com.cydalix.authprovider
                 return null;
             }
 
+            responseStream.Position = 0;
             return Image.FromStream(responseStream);
         }
 
@@ -908,7 +909,7 @@ namespace com.cydalix.authprovider
             ServicePointManager.SecurityProtocol = this.ClientTlsVersion;
             request.Proxy = null;
             request.KeepAlive = false;
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             status = response.StatusCode;
             if (status == HttpStatusCode.OK)
             {
