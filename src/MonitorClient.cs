@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
 
 
 namespace com.cydalix.authprovider
@@ -13,7 +14,7 @@ namespace com.cydalix.authprovider
         private StreamWriter writer;
         private Thread clientThread;
         private bool connectedToService;
-        private bool stopThread;
+        private volatile bool stopThread;
 
         public bool PrimaryAvailable { get; private set; }
         public bool StandbyAvailable { get; private set; }
@@ -39,6 +40,7 @@ namespace com.cydalix.authprovider
                 this.reader = new StreamReader(this.pipeClient);
                 this.writer = new StreamWriter(this.pipeClient);
                 this.clientThread = new Thread(new ThreadStart(this.CheckMessages));
+                this.clientThread.IsBackground = true;
                 this.clientThread.Start();
             }
             catch
@@ -74,8 +76,11 @@ namespace com.cydalix.authprovider
         {
             try
             {
-                writer.WriteLine(message);
-                writer.Flush();
+                lock (this.writer)
+                {
+                    writer.WriteLine(message);
+                    writer.Flush();
+                }
             }
             catch
             {
@@ -87,11 +92,26 @@ namespace com.cydalix.authprovider
         {
             if (!this.connectedToService)
             {
-                this.pipeClient.Connect();
+                // Waits for the service a second at a time, so that Stop ends the wait
+                while (!this.pipeClient.IsConnected)
+                {
+                    if (this.stopThread)
+                    {
+                        return;
+                    }
+                    try
+                    {
+                        this.pipeClient.Connect(1000);
+                    }
+                    catch (TimeoutException)
+                    {
+                    }
+                }
                 this.connectedToService = true;
 
                 // Check status when starting thread and every 10 seconds after that
                 int count = 0;
+                Task<string> reading = null;
                 do
                 {
                     if (count == 0)
@@ -104,14 +124,22 @@ namespace com.cydalix.authprovider
 
                     try
                     {
-                        string response = reader.ReadLine();
-                        if (!string.IsNullOrEmpty(response))
+                        // A line that has not come yet is not waited for, so status is still asked
+                        // for and the stop flag still checked
+                        reading = reading ?? this.reader.ReadLineAsync();
+                        if (reading.IsCompleted)
                         {
-                            ProcessMessage(response);
+                            string response = reading.Result;
+                            reading = null;
+                            if (!string.IsNullOrEmpty(response))
+                            {
+                                ProcessMessage(response);
+                            }
                         }
                     }
                     catch
                     {
+                        reading = null;
                         Logger.DefaultLogger.LogError("Error reading response from monitor service");
                     }
 

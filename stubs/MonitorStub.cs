@@ -75,45 +75,26 @@ namespace com.cydalix.authprovider.stubs
             }
         }
 
-        // Answers Status at once and sends the status unasked once a second, until Disconnect.
+        // Answers each Status request with the status, until Disconnect.
         private void Serve(NamedPipeServerStream pipe)
         {
-            StreamWriter writer = new StreamWriter(pipe);
-            using (Timer timer = new Timer(state => this.Send(writer), null, 1000, 1000))
+            using (pipe)
             {
                 try
                 {
+                    StreamWriter writer = new StreamWriter(pipe);
                     StreamReader reader = new StreamReader(pipe);
                     string line;
                     while (!this.stopped && (line = reader.ReadLine()) != null && line != "Disconnect")
                     {
                         if (line == "Status")
                         {
-                            this.Send(writer);
+                            writer.WriteLine(this.Status);
+                            writer.Flush();
                         }
                     }
                 }
                 catch (IOException)
-                {
-                    // The client has gone.
-                }
-            }
-            lock (writer)
-            {
-                pipe.Dispose();
-            }
-        }
-
-        private void Send(StreamWriter writer)
-        {
-            lock (writer)
-            {
-                try
-                {
-                    writer.WriteLine(this.Status);
-                    writer.Flush();
-                }
-                catch (Exception)
                 {
                     // The client has gone.
                 }
