@@ -13,9 +13,9 @@ namespace com.cydalix.authprovider
     ///    of SwivelMonitor exists.
     ///  * call Start(). This starts the monitoring process - but only if it is not already
     ///    monitoring - which may be the case if there are two users touching this monitor.
-    ///  * call Stop() followed by Release(). This stops the monitoring process and decrements
-    ///    the reference count. When the count reaches zero, the instance is disposed, and
-    ///    can then be collected by the garbage collector.
+    ///  * call Stop() followed by Release(). This stops the monitoring process, unless another
+    ///    user still holds this monitor, and decrements the reference count. When the count
+    ///    reaches zero, the instance is disposed, and can then be collected by the garbage collector.
     ///    
     /// It is recommended that this parent object implement IDisposable - so that if GC
     /// doesn't do it quick enough, Dispose() can be called directly.
@@ -229,9 +229,13 @@ namespace com.cydalix.authprovider
 
         public void Stop()
         {
-            // Cancellation cannot be undone, and started stays true, so Start after Stop does not
-            // restart the loops on this instance.
-            source.Cancel();
+            // The loops are shared, so only the last user's Stop cancels them. Cancellation cannot
+            // be undone, and started stays true, so Start after that Stop does not restart the
+            // loops on this instance.
+            if (this.references <= 1)
+            {
+                source.Cancel();
+            }
             Logger.DefaultLogger.LogDebug("SwivelMonitor stopped");
         }
 

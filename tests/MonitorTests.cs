@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Threading;
 using com.cydalix.authprovider.stubs;
 using Xunit;
@@ -55,15 +57,25 @@ namespace com.cydalix.authprovider.tests
         }
 
         [Fact]
-        public void ClientFailsOverToTheStandbyThroughTheMonitorPipe()
+        public void ClientFailsOverToTheStandbyThroughTheMonitorPipeWhenThePrimaryGoesDown()
         {
             SwivelSettings settings = this.Settings(false);
+            ApplianceStub primary = new ApplianceStub(settings.Server + "/", "primary-secret", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.txt"));
+            primary.Start();
             using (MonitorStub service = new MonitorStub(settings))
             {
                 service.Start();
+                // Another user of the shared monitor stops and releases it; the service still uses it.
+                SwivelMonitor other = SwivelMonitor.GetMonitor(settings);
+                other.Stop();
+                other.Release();
                 using (SwivelAuthClient client = new SwivelAuthClient(settings))
                 {
-                    for (int i = 0; i < 50 && !client.UseStandby; i++)
+                    // The monitor's loop pings again 30 seconds after its first ping, which saw the primary up.
+                    Thread.Sleep(1000);
+                    Assert.False(client.UseStandby);
+                    primary.Dispose();
+                    for (int i = 0; i < 400 && !client.UseStandby; i++)
                     {
                         Thread.Sleep(100);
                     }
