@@ -656,7 +656,7 @@ namespace com.cydalix.authprovider
                 }
                 else
                 {
-                    status = 200;
+                    status = (int)HttpStatusCode.OK;
                     return SwivelAuthClient.BlankImage;
                 }
             }
@@ -754,11 +754,11 @@ namespace com.cydalix.authprovider
                         if (inputStream != null)
                         {
                             byte[] buffer = new byte[1024];
-                            int bytesread = inputStream.Read(buffer, 0, 1024);
+                            int bytesread = inputStream.Read(buffer, 0, buffer.Length);
                             while (bytesread > 0)
                             {
                                 ms.Write(buffer, 0, bytesread);
-                                bytesread = inputStream.Read(buffer, 0, 1024);
+                                bytesread = inputStream.Read(buffer, 0, buffer.Length);
                             }
                         }
                         return Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
@@ -767,7 +767,7 @@ namespace com.cydalix.authprovider
             }
             catch (Exception ex)
             {
-                status = 200;
+                status = (int)HttpStatusCode.OK;
                 return "Error connecting to Swivel server " + this.PushResponseAddress + ": " + ex.Message + " \n " + ex.StackTrace + ".";
             }
 
@@ -825,7 +825,7 @@ namespace com.cydalix.authprovider
             }
             catch (Exception)
             {
-                status = 404;
+                status = (int)HttpStatusCode.NotFound;
                 return SwivelAuthClient.BlankPinpadImage;
             }
         }
@@ -857,7 +857,7 @@ namespace com.cydalix.authprovider
             }
             catch (Exception)
             {
-                status = 404;
+                status = (int)HttpStatusCode.NotFound;
                 return null;
             }
         }
@@ -918,11 +918,11 @@ namespace com.cydalix.authprovider
                 if (inputStream != null)
                 {
                     byte[] buffer = new byte[1024];
-                    int bytesRead = inputStream.Read(buffer, 0, 1024);
+                    int bytesRead = inputStream.Read(buffer, 0, buffer.Length);
                     while (bytesRead > 0)
                     {
                         ms.Write(buffer, 0, bytesRead);
-                        bytesRead = inputStream.Read(buffer, 0, 1024);
+                        bytesRead = inputStream.Read(buffer, 0, buffer.Length);
                     }
                 }
 
