@@ -848,8 +848,7 @@ namespace com.cydalix.authprovider
                     string s = sr.ReadLine();
                     if (s != null && "1234567890".Equals(s))
                     {
-                        s = sr.ReadLine();
-                        return s;
+                        return sr.ReadLine();
                     }
                 }
                 Logger.DefaultLogger.LogDebug("Invalid response received for SCText: " + response);
@@ -885,7 +884,7 @@ namespace com.cydalix.authprovider
 
             if (responseStream == null || status != HttpStatusCode.OK)
             {
-                Logger.DefaultLogger.LogDebug(string.Format("No response from Sentry to {0}: status code is {1}", requestUrl, status));
+                Logger.DefaultLogger.LogDebug("No response from Sentry to {0}: status code is {1}", requestUrl, status);
                 return null;
             }
 

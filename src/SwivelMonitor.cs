@@ -87,8 +87,7 @@ namespace com.cydalix.authprovider
                 }
 
                 // if server2 exists, ping as indicated.
-                bool isActive = await client.Ping(useStandby);
-                active = isActive;
+                active = await client.Ping(useStandby);
 
                 return active.Value;
             }
@@ -118,8 +117,7 @@ namespace com.cydalix.authprovider
                     // Interval (30 seconds by default) before the next ping.
                     while (true) {
                         // if server2 exists, ping as indicated.
-                        bool isActive = await client.Ping(useStandby);
-                        active = isActive;
+                        active = await client.Ping(useStandby);
 
                         Logger.DefaultLogger.LogDebug("{0} monitor {1}", useStandby ? "Standby" : "Primary", active.Value ? "Active" : "Not Active");
 
